@@ -120,9 +120,10 @@ namespace FortniteProcessManager
                         {
                             try
                             {
-                                // The seconds value is multiplied into an int of milliseconds. For
-                                // example, 90 becomes 90000, so very large values overflow.
-                                await Task.Delay(options.AutoTerminate * 1000, autoTerminateCts.Token);
+                                // The seconds become a TimeSpan, so no millisecond product can
+                                // overflow. Task.Delay refuses more than about 49.7 days, and the
+                                // catch below logs that as an error without killing the client.
+                                await Task.Delay(TimeSpan.FromSeconds(options.AutoTerminate), autoTerminateCts.Token);
                                 LogMessage($"[INFO] Auto-termination timer reached ({options.AutoTerminate} seconds)");
 
                                 // The client may exit by itself while the delay runs. The
